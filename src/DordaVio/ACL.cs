@@ -3,8 +3,7 @@
  * key, and the level granted between them. Save passes the object to the shared storage's ACL
  * save.
  */
-using ODSXMLItems;
-using NORDEMEXCommon;
+using ODSCommon;
 using DordaVio;
 using ODSWS;
 

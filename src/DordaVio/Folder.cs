@@ -5,7 +5,7 @@
  */
 using System.Net.Mail;
 
-using NORDEMEXCommon;
+using ODSCommon;
 using DordaVio;
 using ODSWS;
 

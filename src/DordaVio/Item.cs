@@ -6,8 +6,7 @@
 using System;
 using System.Net.Mail;
 
-using ODSXMLItems;
-using NORDEMEXCommon;
+using ODSCommon;
 using DordaVio;
 using ODSWS;
 

@@ -1550,7 +1550,7 @@ namespace ODSTransactionTranslator
 								Result = ODSWS.Global.m_Storage.GetItem(itemId);
 								if(Result.IsOK())
 								{
-									if((int)eAccess >= (int)Storage.ACCESS_LEVEL.WRITE)
+									if((int)eAccess >= (int)Storage.ACCESS_LEVEL.EDIT)
 									{
 										Item Item = (Item)Result.m_objResult;
 										if(Item.m_modifyTime < modifyTime)
@@ -1558,7 +1558,7 @@ namespace ODSTransactionTranslator
 										else if(Item.m_modifyTime > modifyTime)
 											Result.m_objResult = (long)(int)OutlookItemCommand.Download;
 										else
-											Result.m_objResult = (long)(int)OutlookItemCommand.NoAction;
+											Result.m_objResult = (long)(int)OutlookItemCommand.Keep;
 									}
 									else//if no write access download
 										Result.m_objResult = (long)(int)OutlookItemCommand.Download;
@@ -1664,7 +1664,7 @@ namespace ODSTransactionTranslator
 							}
 							if(Result.IsOK())//if created
 							{
-								if((int)eAccess >= (int)Storage.ACCESS_LEVEL.WRITE)
+								if((int)eAccess >= (int)Storage.ACCESS_LEVEL.EDIT)
 								{
 									Item Item = (Item)Result.m_objResult;
 									Item.m_idOwnerFolder = parentId;
