@@ -66,6 +66,8 @@ namespace DordaVio
 
 		private void FreeConnection(OleDbConnection vConnection)
 		{
+			if (vConnection == null)
+				return;
 			lock (m_stackConnections.SyncRoot)
 			{
 				m_stackConnections.Push(vConnection);
