@@ -60,6 +60,26 @@ namespace ODSWS.Tests
 		}
 
 		[Fact]
+		public void WindowsAccountsAreListedAndALinkedAdminLogsOnWithTheAccountsPassword()
+		{
+			Result vResult = Service().GetADUsers();
+			OK(vResult);
+			ADUser vAccount = null;
+			foreach (ADUser vUser in (ArrayList)vResult.m_objResult)
+				if (vUser.m_strName == "mjones")
+					vAccount = vUser;
+			Assert.Equal("OFFICE", vAccount.m_strDomain);
+			Assert.Equal("Mary Jones", vAccount.m_strFullName);
+
+			string strLinked = Unique("linked");
+			OK(Service().AddUser(ADMIN, PASS, strLinked, "unused", "", "", "", "", true, "mjones", "OFFICE", "Mary Jones"));
+			OK(Service().CheckAdmin(strLinked, "Winter2026"));
+			Result vWrong = Service().CheckAdmin(strLinked, "unused");
+			Assert.Equal(Result.ERROR_CODE.ACCESS_DENIED, vWrong.m_eErrorCode);
+			Assert.Equal("LogonUser failed with error code : 1326.", vWrong.m_strErrorString);
+		}
+
+		[Fact]
 		public void UsersAreStoredChangedListedAndRemovedWithTheirLinksAndRules()
 		{
 			string strUser = Unique("user");
