@@ -40,6 +40,12 @@ namespace DordaVio
 
 		public void CloseUnusedConnections()
 		{
+			lock (m_stackConnections.SyncRoot)
+			{
+				foreach (OleDbConnection vConnection in m_stackConnections)
+					vConnection.Close();
+				m_stackConnections.Clear();
+			}
 		}
 
 		private Stack		m_stackConnections = new Stack();
@@ -77,14 +83,7 @@ namespace DordaVio
 		private void ConnectionCleaner()
 		{
 			while (!g_vStopEvent.WaitOne(300000, false))
-			{
-				lock (m_stackConnections.SyncRoot)
-				{
-					foreach (OleDbConnection vConnection in m_stackConnections)
-						vConnection.Close();
-					m_stackConnections.Clear();
-				}
-			}
+				CloseUnusedConnections();
 		}
 
 		public Storage()
