@@ -176,7 +176,7 @@ namespace ODSTransactionTranslator
 									break;
 								}
 							}//foreach
-							if(bFound)
+							if(bFound && Folder2.m_idOwnerUser == User.m_ID.ToString())
 							{
 								Folder2.m_bInheritParentAccess = FolderInfo.m_bInheritParentAccess;
 								Folder2.m_eType = (Folder.TYPE)FolderInfo.m_iType;
@@ -185,7 +185,7 @@ namespace ODSTransactionTranslator
 								Folder2.m_idParent = FolderInfo.m_idParent;
 								Folder2.Save();
 							}
-							else
+							else if(!bFound)
 							{
 								Result = ODSWS.Global.m_Storage.CreateFolder(FolderInfo.m_idFolder);
 								if(Result.IsOK())
@@ -214,7 +214,7 @@ namespace ODSTransactionTranslator
 									break;
 								}
 							}//foreach
-							if(bFound)
+							if(bFound && Folder.m_idOwnerUser == User.m_ID.ToString())
 							{
 								Folder.m_bInheritParentAccess = FolderInfo2.m_bInheritParentAccess;
 								Folder.m_eType = (Folder.TYPE)FolderInfo2.m_iType;
@@ -1423,7 +1423,7 @@ namespace ODSTransactionTranslator
 			return Result;
 		}//LoadGroupCalendars
 
-        public ODSCommon.Result SetAttachQuota(int iAttachQuota)
+        public ODSCommon.Result SetAttachQuota(TransactionAuth vAuth, int iAttachQuota)
         {
             ODSCommon.Result Result = new ODSCommon.Result();
             try
@@ -1434,7 +1434,14 @@ namespace ODSTransactionTranslator
                 m_rwLock.AcquireWriterLock(-1);
 				try
 				{
-                    Result = ODSWS.Global.m_Storage.SetAttachQuota(iAttachQuota);
+					User User = new User();
+					User.m_strLogin = vAuth.m_strLogin;
+					User.m_strPassword = vAuth.m_strPassword;
+					Result = ODSWS.Global.m_Storage.AuthUser(User);
+					if(Result.IsOK())
+						Result = ODSWS.Global.m_Storage.CheckAdminPermission(vAuth.m_strLogin);
+					if(Result.IsOK())
+						Result = ODSWS.Global.m_Storage.SetAttachQuota(iAttachQuota);
                 }
 				finally
 				{
@@ -1610,6 +1617,8 @@ namespace ODSTransactionTranslator
 							if((int)eAccess >= (int)Storage.ACCESS_LEVEL.READ)
 							{
 								Result = ODSWS.Global.m_Storage.GetItem(itemId);
+								if(Result.IsOK() && (int)ItemAccess(auth, (Item)Result.m_objResult, parentId, eAccess) < (int)Storage.ACCESS_LEVEL.READ)
+									Result.AccessDenied();
 								if(Result.IsOK())
 								{
 									Item Item = (Item)Result.m_objResult;
@@ -1652,6 +1661,8 @@ namespace ODSTransactionTranslator
 						{
 							Storage.ACCESS_LEVEL eAccess = (Storage.ACCESS_LEVEL)Result.m_objResult;
 							Result = ODSWS.Global.m_Storage.GetItem(itemId);
+							if(Result.IsOK())
+								eAccess = ItemAccess(auth, (Item)Result.m_objResult, parentId, eAccess);
 							if(Result.IsNotFound())//if not set access to edit and create
 							{
 								if((int)eAccess >= (int)Storage.ACCESS_LEVEL.EDIT)
@@ -1690,6 +1701,19 @@ namespace ODSTransactionTranslator
 			}
 			return Result;
 		}//SetItemData
+
+		//access to an item reached through parentId: the item must lie there or in a member folder of
+		//that group calendar, else the caller's access to its own folder bounds eAccess
+		private Storage.ACCESS_LEVEL ItemAccess(TransactionAuth auth, Item Item, string parentId, Storage.ACCESS_LEVEL eAccess)
+		{
+			ODSCommon.Result Result = ODSWS.Global.m_Storage.GetGroupCalendarIDs(parentId);
+			if(Item.m_idOwnerFolder == parentId || (Result.IsOK() && ((ArrayList)Result.m_objResult).Contains(Item.m_idOwnerFolder)))
+				return eAccess;
+			Result = ODSWS.Global.m_Storage.GetAccessLevel(auth.m_strLogin, Item.m_idOwnerFolder);
+			if(!Result.IsOK())
+				return Storage.ACCESS_LEVEL.NONE;
+			return (Storage.ACCESS_LEVEL)Math.Min((int)eAccess, (int)(Storage.ACCESS_LEVEL)Result.m_objResult);
+		}//ItemAccess
 
 		private DordaVio.Folder FindFolder(string id, ArrayList folders)
 		{

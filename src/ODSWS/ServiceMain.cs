@@ -719,7 +719,7 @@ namespace ODSWS
 		[XmlInclude(typeof(ODSWS.ADUser))]
 		[XmlInclude(typeof(System.Collections.ArrayList))]
 		[WebMethod]
-		public Result GetADUsers()
+		public Result GetADUsers(string login, string password)
 		{
 			Result result = new Result();
 
@@ -727,6 +727,11 @@ namespace ODSWS
 
 			try
 			{
+				// Only an admin may list the accounts
+				result = Global.m_Translator.CheckAdmin(login, password);
+				if(!result.IsOK())
+					return result;
+
 				// Get all domains
 				using(System.DirectoryServices.DirectoryEntry deRoot = new System.DirectoryServices.DirectoryEntry("WinNT:"))
 				{
@@ -785,14 +790,19 @@ namespace ODSWS
 		}
 
 		[WebMethod]
-		public Result SetAttachQuota(int iAttachQuota)
+		public Result SetAttachQuota(string login, string password, int iAttachQuota)
 		{
 			Result result = new Result();
 
 			try
 			{
+				// Translate credentials
+				ODSTransactionTranslator.TransactionAuth a = new ODSTransactionTranslator.TransactionAuth();
+				a.m_strLogin = login;
+				a.m_strPassword = password;
+
 				// Call the method
-				result = Global.m_Translator.SetAttachQuota(iAttachQuota);
+				result = Global.m_Translator.SetAttachQuota(a, iAttachQuota);
 			}
 			catch(Exception e)
 			{

@@ -62,7 +62,10 @@ namespace ODSWS.Tests
 		[Fact]
 		public void WindowsAccountsAreListedAndALinkedAdminLogsOnWithTheAccountsPassword()
 		{
-			Result vResult = Service().GetADUsers();
+			string strPlain = Unique("plain");
+			OK(AddUser(strPlain));
+			Assert.Equal(Result.ERROR_CODE.ACCESS_DENIED, Service().GetADUsers(strPlain, "pw").m_eErrorCode);
+			Result vResult = Service().GetADUsers(ADMIN, PASS);
 			OK(vResult);
 			ADUser vAccount = null;
 			foreach (ADUser vUser in (ArrayList)vResult.m_objResult)

@@ -17,7 +17,11 @@ namespace ODSWS.Tests
 			Result vResult = Service().GetAttachQuota();
 			OK(vResult);
 			Assert.Equal(-1, vResult.m_objResult);
-			OK(Service().SetAttachQuota(2048));
+			OK(Service().SetAttachQuota(ADMIN, PASS, 2048));
+			Assert.Equal(2048, Service().GetAttachQuota().m_objResult);
+			string strUser = Unique("plain");
+			OK(AddUser(strUser));
+			Assert.Equal(Result.ERROR_CODE.ACCESS_DENIED, Service().SetAttachQuota(strUser, "pw", 1).m_eErrorCode);
 			Assert.Equal(2048, Service().GetAttachQuota().m_objResult);
 		}
 

@@ -126,9 +126,11 @@ namespace ODSWS.Tests
 			string strDropped = Unique("dropped");
 			OK(Service().SyncFoldersOld(strCaller, "pw", new ArrayList { Info(strKept, "Kept"), Info(strDropped, "Dropped") }));
 			Assert.Equal(2, FoldersOf(strCaller).Count);
-			Result vResult = Service().SyncFoldersOld(strCaller, "pw", new ArrayList { Info(strKept, "Kept") });
+			// A folder of another user's in the list is left to its owner
+			Result vResult = Service().SyncFoldersOld(strCaller, "pw", new ArrayList { Info(strKept, "Kept"), Info(strShared, "Taken") });
 			OK(vResult);
 			Assert.Equal(new ArrayList { strKept }, new ArrayList(FoldersOf(strCaller).Keys));
+			Assert.Equal(strShared, ((FolderInfo)FoldersOf(strOwner)[strShared]).m_strFolderName);
 			FolderInfo vShared = null;
 			foreach (FolderInfo vFolder in (ArrayList)vResult.m_objResult)
 				if (vFolder.m_idFolder == strShared)
@@ -179,6 +181,10 @@ namespace ODSWS.Tests
 			Share(strReader, strFolder, Storage.ACCESS_LEVEL.READ);
 			OK(Service().UploadItem(strOwner, "pw", strItem, strFolder, "<item>one</item>"));
 			OK(Service().UploadItem(strOwner, "pw", strItem, strFolder, "<item>two</item>"));
+			// Named through a folder of the caller's own, the item is still out of reach
+			string strStrangers = Folder(strStranger);
+			Assert.Equal(Result.ERROR_CODE.ACCESS_DENIED, Service().DownloadItem(strStranger, "pw", strItem, strStrangers).m_eErrorCode);
+			Assert.Equal(Result.ERROR_CODE.ACCESS_DENIED, Service().UploadItem(strStranger, "pw", strItem, strStrangers, "x").m_eErrorCode);
 			Result vResult = Service().DownloadItem(strReader, "pw", strItem, strFolder);
 			OK(vResult);
 			Assert.Equal("<item>two</item>", vResult.m_objResult);
@@ -186,6 +192,8 @@ namespace ODSWS.Tests
 			Assert.Equal(Result.ERROR_CODE.ACCESS_DENIED, Service().UploadItem(strReader, "pw", Unique("new"), strFolder, "x").m_eErrorCode);
 			Assert.Equal(Result.ERROR_CODE.ACCESS_DENIED, Service().DownloadItem(strStranger, "pw", strItem, strFolder).m_eErrorCode);
 			Assert.Equal(Result.ERROR_CODE.ACCESS_DENIED, Service().DownloadItem(strOwner, "wrong", strItem, strFolder).m_eErrorCode);
+			// The owner moves it to another folder of the owner's
+			OK(Service().UploadItem(strOwner, "pw", strItem, Folder(strOwner), "<item>three</item>"));
 		}
 
 		[Fact]
@@ -208,6 +216,10 @@ namespace ODSWS.Tests
 			string strCalendar = Unique("calendar");
 			OK(Service().AddGroupCalendar(ADMIN, PASS, strCalendar, "Team", new ArrayList { strFolder }));
 			Assert.Equal(OutlookItemCommand.Download, ProcessFolder(strOwner, strCalendar, dtSince)[strChanged]);
+			// and a reader of the calendar downloads them through it
+			string strReader = User();
+			Share(strReader, strCalendar, Storage.ACCESS_LEVEL.READ);
+			Assert.Equal("a", Service().DownloadItem(strReader, "pw", strChanged, strCalendar).m_objResult);
 		}
 
 		[Fact]
