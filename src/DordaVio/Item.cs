@@ -40,6 +40,9 @@ namespace DordaVio {
 			}
 			set {
 				Result res = Global.m_Storage.SetItemMetadata(m_idItem, value);
+				// A setter returns nothing, so a failure goes to the caller as an exception.
+				if (!res.IsOK())
+					throw new Exception(res.m_strErrorString);
 			}
 		}
 		//----------------------------------------------------------

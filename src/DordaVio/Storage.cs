@@ -89,6 +89,7 @@ namespace DordaVio
 		public Storage()
 		{
 			g_vConnectionCleanerThread = new Thread(new ThreadStart(ConnectionCleaner));
+			g_vConnectionCleanerThread.IsBackground = true;
 			g_vConnectionCleanerThread.Start();
 		}
 
@@ -704,7 +705,11 @@ namespace DordaVio
 				IEnumerator subFoldersIterator = aSubFolders.GetEnumerator();
 				subFoldersIterator.Reset();
 				while (subFoldersIterator.MoveNext())
-					DeleteFolder((string)subFoldersIterator.Current);
+				{
+					vResult = DeleteFolder((string)subFoldersIterator.Current);
+					if (!vResult.IsOK())
+						return vResult;
+				}
 
 				vCommand.CommandText = "DELETE FROM Items WHERE OWNER_FOLDER_ID = @idFolder";
 				vCommand.Parameters.Clear();
@@ -911,6 +916,7 @@ namespace DordaVio
 		
 		public ODSCommon.Result GetFolders()
 		{
+			OleDbDataReader		vReader = null;
 			OleDbCommand		vCommand = new OleDbCommand();
 			ODSCommon.Result	vResult = new ODSCommon.Result();
 			string				strQuery = "SELECT * FROM Folders";
@@ -921,7 +927,7 @@ namespace DordaVio
 				vCommand.Connection = CreateConnection();
 				vCommand.CommandText = strQuery;
 
-				OleDbDataReader vReader = vCommand.ExecuteReader();
+				vReader = vCommand.ExecuteReader();
 
 				while(vReader.Read())
 				{
@@ -946,6 +952,8 @@ namespace DordaVio
 			finally
 			{
 
+				if (vReader != null)
+					vReader.Close();
 				FreeConnection(vCommand.Connection);
 			}
 
@@ -957,6 +965,7 @@ namespace DordaVio
 		
 		public ODSCommon.Result GetFoldersByOwner(string idOwnerUser)
 		{
+			OleDbDataReader		vReader = null;
 			OleDbCommand		vCommand = new OleDbCommand();
 			OleDbParameter		param;
 			ODSCommon.Result	vResult = new ODSCommon.Result();
@@ -971,7 +980,7 @@ namespace DordaVio
 				vCommand.CommandText = strQuery;
 				vCommand.Connection = CreateConnection();
 
-				OleDbDataReader vReader = vCommand.ExecuteReader();
+				vReader = vCommand.ExecuteReader();
 
 				while(vReader.Read())
 				{
@@ -995,6 +1004,8 @@ namespace DordaVio
 			}
 			finally
 			{
+				if (vReader != null)
+					vReader.Close();
 				FreeConnection(vCommand.Connection);
 			}
 
@@ -1005,6 +1016,7 @@ namespace DordaVio
 
 		public ODSCommon.Result GetFoldersByType(Folder.TYPE eType)
 		{
+			OleDbDataReader		vReader = null;
 			OleDbCommand		vCommand = new OleDbCommand();
 			ODSCommon.Result	vResult = new ODSCommon.Result();
 			string				strQuery = "SELECT * FROM Folders WHERE TYPE = " + ((int)eType).ToString();
@@ -1015,7 +1027,7 @@ namespace DordaVio
 				vCommand.Connection = CreateConnection();
 				vCommand.CommandText = strQuery;
 
-				OleDbDataReader vReader = vCommand.ExecuteReader();
+				vReader = vCommand.ExecuteReader();
 
 				while(vReader.Read())
 				{
@@ -1040,6 +1052,8 @@ namespace DordaVio
 			finally
 			{
 
+				if (vReader != null)
+					vReader.Close();
 				FreeConnection(vCommand.Connection);
 			}
 
@@ -1119,6 +1133,7 @@ namespace DordaVio
 						}
 					} 
 				}
+				vResult.OK();
 			}
 			catch (Exception exptn)
 			{
@@ -1939,6 +1954,8 @@ namespace DordaVio
 									vResult = this.GetAccessLevel(strFromUser, strParentFolderID);
 									if (vResult.IsOK())
 										eAccessLevel = (ACCESS_LEVEL)vResult.m_objResult;
+									else if (vResult.IsNotFound())
+										vResult.OK();
 								}
 							}
 						}

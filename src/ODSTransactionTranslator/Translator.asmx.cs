@@ -289,6 +289,7 @@ namespace ODSTransactionTranslator
 									fi.m_idParent = "";
 							}
 							Result.m_objResult = listRes;
+							Result.OK();
 			            }//if result ok
 			        }//if result ok
 				}
@@ -748,7 +749,7 @@ namespace ODSTransactionTranslator
 									Folder.m_idParent = 
 										vFolderInfo.m_idParent;
 									Folder.m_idOwnerUser = 
-										User2==null ? "" : User2.m_ID.ToString();
+										User2==null ? Folder.m_idOwnerUser : User2.m_ID.ToString();
 									Folder.m_bInheritParentAccess = 
 										vFolderInfo.m_bInheritParentAccess;
 									Result = Folder.Save();
@@ -1402,6 +1403,7 @@ namespace ODSTransactionTranslator
 										listRes.Add(GroupCalendarInfo);
 									}
 								}
+								Result.OK();
 							}
 							Result.m_objResult = listRes;
 						}

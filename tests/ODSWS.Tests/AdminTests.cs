@@ -156,6 +156,9 @@ namespace ODSWS.Tests
 			Assert.Equal(strParent, vChild.m_idParent);
 			Assert.Equal(1, vChild.m_iType);
 			Assert.True(vChild.m_bInheritParentAccess);
+			// An admin's update keeps the folder's owner
+			OK(Service().UpdateFolder(ADMIN, PASS, strChild, "Child", 1, strParent, true));
+			Assert.Equal("Child", FindFolder(Folders(strOwner), strChild).m_strFolderName);
 
 			OK(Service().DeleteFolder(ADMIN, PASS, strParent));
 			Assert.Empty(Folders(strOwner));

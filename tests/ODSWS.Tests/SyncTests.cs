@@ -137,6 +137,12 @@ namespace ODSWS.Tests
 					vShared = vFolder;
 			Assert.Equal(strOwner, vShared.m_strOwnerUserID);
 			Assert.Equal((int)Storage.ACCESS_LEVEL.READ, vShared.m_iAccessLevel);
+
+			// A shared folder whose owner is gone, listed last, leaves the answer OK
+			string strGone = User();
+			Share(strCaller, Folder(strGone), Storage.ACCESS_LEVEL.READ);
+			OK(Service().DeleteUser(ADMIN, PASS, strGone));
+			OK(Service().SyncFoldersOld(strCaller, "pw", new ArrayList { Info(strKept, "Kept") }));
 		}
 
 		[Fact]
