@@ -1708,8 +1708,10 @@ namespace ODSTransactionTranslator
 		//that group calendar, else the caller's access to its own folder bounds eAccess
 		private Storage.ACCESS_LEVEL ItemAccess(TransactionAuth auth, Item Item, string parentId, Storage.ACCESS_LEVEL eAccess)
 		{
+			if(Item.m_idOwnerFolder == parentId)
+				return eAccess;
 			ODSCommon.Result Result = ODSWS.Global.m_Storage.GetGroupCalendarIDs(parentId);
-			if(Item.m_idOwnerFolder == parentId || (Result.IsOK() && ((ArrayList)Result.m_objResult).Contains(Item.m_idOwnerFolder)))
+			if(Result.IsOK() && ((ArrayList)Result.m_objResult).Contains(Item.m_idOwnerFolder))
 				return eAccess;
 			Result = ODSWS.Global.m_Storage.GetAccessLevel(auth.m_strLogin, Item.m_idOwnerFolder);
 			if(!Result.IsOK())
