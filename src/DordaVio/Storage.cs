@@ -880,12 +880,12 @@ namespace DordaVio
 					return vResult;
 				}
 
-				DordaVio.User	vSruUser = (DordaVio.User)vResult.m_objResult;
+				DordaVio.User	vStoredUser = (DordaVio.User)vResult.m_objResult;
 				vResult.m_objResult = null;
 
-				if (vSruUser.m_strADUserName.Length == 0)
+				if (vStoredUser.m_strADUserName.Length == 0)
 				{
-					if (vSruUser.m_strPassword != vUser.m_strPassword)
+					if (vStoredUser.m_strPassword != vUser.m_strPassword)
 					{
 						vResult.AccessDenied("Wrong password.");
 						return vResult;
@@ -898,7 +898,7 @@ namespace DordaVio
 					ptrUserDuplicated = IntPtr.Zero;
 					ptrToken = IntPtr.Zero ;
 				
-					if(!(LogonUser(vSruUser.m_strADUserName,vSruUser.m_strADUserDomain, vUser.m_strPassword,
+					if(!(LogonUser(vStoredUser.m_strADUserName,vStoredUser.m_strADUserDomain, vUser.m_strPassword,
 						LOGON32_LOGON_NETWORK, LOGON32_PROVIDER_DEFAULT, ref ptrToken) == true))
 					{		 
 						string strError = string.Format("LogonUser failed with error code : {0}." ,System.Runtime.InteropServices.Marshal.GetLastWin32Error());

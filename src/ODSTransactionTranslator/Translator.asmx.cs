@@ -166,24 +166,24 @@ namespace ODSTransactionTranslator
 						foreach(FolderInfo FolderInfo in vSyncInfo.m_listFolders)
 						{
 							bool bFound=false;
-							Folder Folder2 = new Folder();
+							Folder FoundFolder = new Folder();
 							foreach(Folder Folder in listAllFolders)
 							{
-								Folder2 = Folder;
+								FoundFolder = Folder;
 								if(Folder.m_ID == FolderInfo.m_idFolder)
 								{
 									bFound = true;
 									break;
 								}
 							}//foreach
-							if(bFound && Folder2.m_idOwnerUser == User.m_ID.ToString())
+							if(bFound && FoundFolder.m_idOwnerUser == User.m_ID.ToString())
 							{
-								Folder2.m_bInheritParentAccess = FolderInfo.m_bInheritParentAccess;
-								Folder2.m_eType = (Folder.TYPE)FolderInfo.m_iType;
-								Folder2.m_idOwnerUser = User.m_ID.ToString();
-								Folder2.m_strName = FolderInfo.m_strFolderName;
-								Folder2.m_idParent = FolderInfo.m_idParent;
-								Folder2.Save();
+								FoundFolder.m_bInheritParentAccess = FolderInfo.m_bInheritParentAccess;
+								FoundFolder.m_eType = (Folder.TYPE)FolderInfo.m_iType;
+								FoundFolder.m_idOwnerUser = User.m_ID.ToString();
+								FoundFolder.m_strName = FolderInfo.m_strFolderName;
+								FoundFolder.m_idParent = FolderInfo.m_idParent;
+								FoundFolder.Save();
 							}
 							else if(!bFound)
 							{
@@ -204,10 +204,10 @@ namespace ODSTransactionTranslator
 						foreach(Folder Folder in listAllFolders)
 						{
 							bool bFound=false;
-							FolderInfo FolderInfo2 = new FolderInfo();
+							FolderInfo FoundFolderInfo = new FolderInfo();
 							foreach(FolderInfo FolderInfo in vSyncInfo.m_listFolders)
 							{
-								FolderInfo2 = FolderInfo;
+								FoundFolderInfo = FolderInfo;
 								if(FolderInfo.m_idFolder == Folder.m_ID)
 								{
 									bFound = true;
@@ -216,11 +216,11 @@ namespace ODSTransactionTranslator
 							}//foreach
 							if(bFound && Folder.m_idOwnerUser == User.m_ID.ToString())
 							{
-								Folder.m_bInheritParentAccess = FolderInfo2.m_bInheritParentAccess;
-								Folder.m_eType = (Folder.TYPE)FolderInfo2.m_iType;
+								Folder.m_bInheritParentAccess = FoundFolderInfo.m_bInheritParentAccess;
+								Folder.m_eType = (Folder.TYPE)FoundFolderInfo.m_iType;
 								Folder.m_idOwnerUser = User.m_ID.ToString();
-								Folder.m_strName = FolderInfo2.m_strFolderName;
-								Folder.m_idParent = FolderInfo2.m_idParent;
+								Folder.m_strName = FoundFolderInfo.m_strFolderName;
+								Folder.m_idParent = FoundFolderInfo.m_idParent;
 								Folder.Save();
 							}
 							else//exists user is owner
@@ -234,8 +234,8 @@ namespace ODSTransactionTranslator
 						if(Result.IsOK())
 						{
 							ArrayList listRes = new ArrayList();
-							ArrayList listAllFolders2 = (ArrayList)Result.m_objResult;
-							foreach(Folder Folder in listAllFolders2)
+							ArrayList listSyncedFolders = (ArrayList)Result.m_objResult;
+							foreach(Folder Folder in listSyncedFolders)
 							{
 									//check user access for folder
 									Result = ODSWS.Global.m_Storage.GetAccessLevel(vSyncInfo.m_strUserLogin, Folder.m_ID);
@@ -246,37 +246,37 @@ namespace ODSTransactionTranslator
 										{
 											if(Folder.m_idOwnerUser.Length == 0)
 											{
-												FolderInfo FolderInfo3 = new FolderInfo();
-												FolderInfo3.m_bInheritParentAccess = Folder.m_bInheritParentAccess;
-												FolderInfo3.m_idFolder = Folder.m_ID;
-												FolderInfo3.m_idParent = Folder.m_idParent;
-												FolderInfo3.m_iType = (int)Folder.m_eType;
-												FolderInfo3.m_iAccessLevel = (int)eAccess;
-												FolderInfo3.m_strFolderName = Folder.m_strName;
-												FolderInfo3.m_strOwnerUserID = "";//no user id
-												FolderInfo3.m_strOwnerUserName = "";
-												FolderInfo3.m_strOwnerUserEmail = "";
-												listRes.Add(FolderInfo3);
+												FolderInfo SharedFolderInfo = new FolderInfo();
+												SharedFolderInfo.m_bInheritParentAccess = Folder.m_bInheritParentAccess;
+												SharedFolderInfo.m_idFolder = Folder.m_ID;
+												SharedFolderInfo.m_idParent = Folder.m_idParent;
+												SharedFolderInfo.m_iType = (int)Folder.m_eType;
+												SharedFolderInfo.m_iAccessLevel = (int)eAccess;
+												SharedFolderInfo.m_strFolderName = Folder.m_strName;
+												SharedFolderInfo.m_strOwnerUserID = "";//no user id
+												SharedFolderInfo.m_strOwnerUserName = "";
+												SharedFolderInfo.m_strOwnerUserEmail = "";
+												listRes.Add(SharedFolderInfo);
 											}
 											else
 											{
 												Result = ODSWS.Global.m_Storage.GetUserByID(Folder.m_idOwnerUser);
 												if(Result.IsOK())
 												{
-													User User2 = (User)Result.m_objResult;
-													if(User.m_strLogin != User2.m_strLogin)
+													User OwnerUser = (User)Result.m_objResult;
+													if(User.m_strLogin != OwnerUser.m_strLogin)
 													{
-														FolderInfo FolderInfo3 = new FolderInfo();
-														FolderInfo3.m_bInheritParentAccess = Folder.m_bInheritParentAccess;
-														FolderInfo3.m_idFolder = Folder.m_ID;
-														FolderInfo3.m_idParent = Folder.m_idParent;
-														FolderInfo3.m_iType = (int)Folder.m_eType;
-														FolderInfo3.m_iAccessLevel = (int)eAccess;
-														FolderInfo3.m_strFolderName = Folder.m_strName;
-														FolderInfo3.m_strOwnerUserID = User2.m_strLogin;
-														FolderInfo3.m_strOwnerUserName = User2.m_strFirstName+" "+User2.m_strLastName;
-														FolderInfo3.m_strOwnerUserEmail = User2.m_strEmail;
-														listRes.Add(FolderInfo3);
+														FolderInfo SharedFolderInfo = new FolderInfo();
+														SharedFolderInfo.m_bInheritParentAccess = Folder.m_bInheritParentAccess;
+														SharedFolderInfo.m_idFolder = Folder.m_ID;
+														SharedFolderInfo.m_idParent = Folder.m_idParent;
+														SharedFolderInfo.m_iType = (int)Folder.m_eType;
+														SharedFolderInfo.m_iAccessLevel = (int)eAccess;
+														SharedFolderInfo.m_strFolderName = Folder.m_strName;
+														SharedFolderInfo.m_strOwnerUserID = OwnerUser.m_strLogin;
+														SharedFolderInfo.m_strOwnerUserName = OwnerUser.m_strFirstName+" "+OwnerUser.m_strLastName;
+														SharedFolderInfo.m_strOwnerUserEmail = OwnerUser.m_strEmail;
+														listRes.Add(SharedFolderInfo);
 													}
 												}
 											}
@@ -674,7 +674,7 @@ namespace ODSTransactionTranslator
 								Result = ODSWS.Global.m_Storage.GetUser(vFolderInfo.m_strOwnerUserID);
 							if(Result.IsOK())
 							{
-								User User2 = (User)Result.m_objResult;
+								User OwnerUser = (User)Result.m_objResult;
 								Result = ODSWS.Global.m_Storage.CreateFolder(vFolderInfo.m_idFolder);
 								if(Result.IsOK())
 								{
@@ -686,7 +686,7 @@ namespace ODSTransactionTranslator
 									Folder.m_idParent = 
 										vFolderInfo.m_idParent;
 									Folder.m_idOwnerUser = 
-										User2==null ? "" : User2.m_ID.ToString();
+										OwnerUser==null ? "" : OwnerUser.m_ID.ToString();
 									Folder.m_bInheritParentAccess = 
 										vFolderInfo.m_bInheritParentAccess;
 									Result = Folder.Save();
@@ -737,7 +737,7 @@ namespace ODSTransactionTranslator
 								Result = ODSWS.Global.m_Storage.GetUser(vFolderInfo.m_strOwnerUserID);
 							if(Result.IsOK())
 							{
-								User User2 = (User)Result.m_objResult;
+								User OwnerUser = (User)Result.m_objResult;
 								Result = ODSWS.Global.m_Storage.GetFolder(vFolderInfo.m_idFolder);
 								if(Result.IsOK())
 								{
@@ -749,7 +749,7 @@ namespace ODSTransactionTranslator
 									Folder.m_idParent = 
 										vFolderInfo.m_idParent;
 									Folder.m_idOwnerUser = 
-										User2==null ? Folder.m_idOwnerUser : User2.m_ID.ToString();
+										OwnerUser==null ? Folder.m_idOwnerUser : OwnerUser.m_ID.ToString();
 									Folder.m_bInheritParentAccess = 
 										vFolderInfo.m_bInheritParentAccess;
 									Result = Folder.Save();
@@ -1012,9 +1012,9 @@ namespace ODSTransactionTranslator
 								Result = ODSWS.Global.m_Storage.GetUser(strOwnerUserID);
 							if(Result.IsOK())
 							{
-								User User2 = (User)Result.m_objResult;
-								if(User2 != null)
-									Result = ODSWS.Global.m_Storage.GetFoldersByOwner(User2.m_ID.ToString());
+								User OwnerUser = (User)Result.m_objResult;
+								if(OwnerUser != null)
+									Result = ODSWS.Global.m_Storage.GetFoldersByOwner(OwnerUser.m_ID.ToString());
 								else
 									Result = ODSWS.Global.m_Storage.GetFoldersByOwner("");
 								if(Result.IsOK())
@@ -1731,7 +1731,7 @@ namespace ODSTransactionTranslator
 			return null;
 		}//FindFolder
 
-		private OutlookFolder FindFolder2(string id, ArrayList folders)
+		private OutlookFolder FindOutlookFolder(string id, ArrayList folders)
 		{
 			IEnumerator i = folders.GetEnumerator();
 			while(i.MoveNext())
@@ -1741,7 +1741,7 @@ namespace ODSTransactionTranslator
 					return folder;
 			}
 			return null;
-		}//FindFolder2
+		}//FindOutlookFolder
 		public ODSCommon.Result SyncFolders(TransactionAuth auth, ArrayList folders)
 		{
 			ODSCommon.Result Result = new ODSCommon.Result();
@@ -1773,14 +1773,14 @@ namespace ODSTransactionTranslator
 								Result = ODSWS.Global.m_Storage.CreateFolder(OutlookFolder.id);
 								if(Result.IsOK())
 								{
-									DordaVio.Folder Folder2 = (DordaVio.Folder)Result.m_objResult;
-									Folder2.m_eType = (DordaVio.Folder.TYPE)(int)OutlookFolder.type;
-									Folder2.m_idOwnerUser = nUser.ToString();
-									Folder2.m_strName = OutlookFolder.name;
-									Folder2.m_idParent = OutlookFolder.parentId;
-									Result = Folder2.Save();
+									DordaVio.Folder NewFolder = (DordaVio.Folder)Result.m_objResult;
+									NewFolder.m_eType = (DordaVio.Folder.TYPE)(int)OutlookFolder.type;
+									NewFolder.m_idOwnerUser = nUser.ToString();
+									NewFolder.m_strName = OutlookFolder.name;
+									NewFolder.m_idParent = OutlookFolder.parentId;
+									Result = NewFolder.Save();
 									if(Result.IsOK())
-										listAllFolders.Add(Folder2);
+										listAllFolders.Add(NewFolder);
 								}//if created ok
 							}
 							else if((OutlookFolder.parentId.Length == 0 || (FolderParent != null)) &&
@@ -1829,7 +1829,7 @@ namespace ODSTransactionTranslator
 							}//if shared with user
 							else//user's folder
 							{
-								OutlookFolder OutlookFolder = FindFolder2(Folder.m_ID, folders);
+								OutlookFolder OutlookFolder = FindOutlookFolder(Folder.m_ID, folders);
 								if(OutlookFolder == null)//not found in sended list
 									ODSWS.Global.m_Storage.DeleteFolder(Folder.m_ID);//delete it(deleted by user)
 							}
