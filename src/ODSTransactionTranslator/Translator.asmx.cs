@@ -242,7 +242,7 @@ namespace ODSTransactionTranslator
 									if(Result.IsOK())
 									{
 										Storage.ACCESS_LEVEL eAccess = (Storage.ACCESS_LEVEL)Result.m_objResult;
-										if((int)eAccess >= (int)Storage.ACCESS_LEVEL.READ)
+										if(eAccess >= Storage.ACCESS_LEVEL.READ)
 										{
 											if(Folder.m_idOwnerUser.Length == 0)
 											{
@@ -1554,37 +1554,37 @@ namespace ODSTransactionTranslator
 						if(Result.IsOK())
 						{
 							Storage.ACCESS_LEVEL eAccess = (Storage.ACCESS_LEVEL)Result.m_objResult;
-							if((int)eAccess >= (int)Storage.ACCESS_LEVEL.READ)
+							if(eAccess >= Storage.ACCESS_LEVEL.READ)
 							{
 								Result = ODSWS.Global.m_Storage.GetItem(itemId);
 								if(Result.IsOK())
 								{
-									if((int)eAccess >= (int)Storage.ACCESS_LEVEL.EDIT)
+									if(eAccess >= Storage.ACCESS_LEVEL.EDIT)
 									{
 										Item Item = (Item)Result.m_objResult;
 										if(Item.m_modifyTime < modifyTime)
-											Result.m_objResult = (long)(int)OutlookItemCommand.Upload;
+											Result.m_objResult = (long)OutlookItemCommand.Upload;
 										else if(Item.m_modifyTime > modifyTime)
-											Result.m_objResult = (long)(int)OutlookItemCommand.Download;
+											Result.m_objResult = (long)OutlookItemCommand.Download;
 										else
-											Result.m_objResult = (long)(int)OutlookItemCommand.Keep;
+											Result.m_objResult = (long)OutlookItemCommand.Keep;
 									}
 									else//if no write access download
-										Result.m_objResult = (long)(int)OutlookItemCommand.Download;
+										Result.m_objResult = (long)OutlookItemCommand.Download;
 								}
 								else//if item not exists
 								{
 									if(Result.IsDeleted())
-										Result.m_objResult = (long)(int)OutlookItemCommand.Delete;
-									else if((int)eAccess >= (int)Storage.ACCESS_LEVEL.EDIT)
-										Result.m_objResult = (long)(int)OutlookItemCommand.Upload;
+										Result.m_objResult = (long)OutlookItemCommand.Delete;
+									else if(eAccess >= Storage.ACCESS_LEVEL.EDIT)
+										Result.m_objResult = (long)OutlookItemCommand.Upload;
 									else//no write
-										Result.m_objResult = (long)(int)OutlookItemCommand.Delete;
+										Result.m_objResult = (long)OutlookItemCommand.Delete;
 								}
 								Result.OK();
 							}
 							else 
-								Result.m_objResult = (long)(int)OutlookItemCommand.Delete;//denied;
+								Result.m_objResult = (long)OutlookItemCommand.Delete;//denied;
 						}//if acl found
 					}
 				}
@@ -1616,10 +1616,10 @@ namespace ODSTransactionTranslator
 						if(Result.IsOK())
 						{
 							Storage.ACCESS_LEVEL eAccess = (Storage.ACCESS_LEVEL)Result.m_objResult;
-							if((int)eAccess >= (int)Storage.ACCESS_LEVEL.READ)
+							if(eAccess >= Storage.ACCESS_LEVEL.READ)
 							{
 								Result = ODSWS.Global.m_Storage.GetItem(itemId);
-								if(Result.IsOK() && (int)ItemAccess(auth, (Item)Result.m_objResult, parentId, eAccess) < (int)Storage.ACCESS_LEVEL.READ)
+								if(Result.IsOK() && ItemAccess(auth, (Item)Result.m_objResult, parentId, eAccess) < Storage.ACCESS_LEVEL.READ)
 									Result.AccessDenied();
 								if(Result.IsOK())
 								{
@@ -1667,7 +1667,7 @@ namespace ODSTransactionTranslator
 								eAccess = ItemAccess(auth, (Item)Result.m_objResult, parentId, eAccess);
 							if(Result.IsNotFound())//if not set access to edit and create
 							{
-								if((int)eAccess >= (int)Storage.ACCESS_LEVEL.EDIT)
+								if(eAccess >= Storage.ACCESS_LEVEL.EDIT)
 								{
 									Result = ODSWS.Global.m_Storage.CreateItem(itemId);
 									eAccess = Storage.ACCESS_LEVEL.EDIT;
@@ -1677,7 +1677,7 @@ namespace ODSTransactionTranslator
 							}
 							if(Result.IsOK())//if created
 							{
-								if((int)eAccess >= (int)Storage.ACCESS_LEVEL.EDIT)
+								if(eAccess >= Storage.ACCESS_LEVEL.EDIT)
 								{
 									Item Item = (Item)Result.m_objResult;
 									Item.m_idOwnerFolder = parentId;
@@ -1774,7 +1774,7 @@ namespace ODSTransactionTranslator
 								if(Result.IsOK())
 								{
 									DordaVio.Folder NewFolder = (DordaVio.Folder)Result.m_objResult;
-									NewFolder.m_eType = (DordaVio.Folder.TYPE)(int)OutlookFolder.type;
+									NewFolder.m_eType = (DordaVio.Folder.TYPE)OutlookFolder.type;
 									NewFolder.m_idOwnerUser = nUser.ToString();
 									NewFolder.m_strName = OutlookFolder.name;
 									NewFolder.m_idParent = OutlookFolder.parentId;
@@ -1789,7 +1789,7 @@ namespace ODSTransactionTranslator
 								//if its user folder update it
                                 if(Folder.m_idOwnerUser == nUser.ToString())
 								{
-									Folder.m_eType = (DordaVio.Folder.TYPE)(int)OutlookFolder.type;
+									Folder.m_eType = (DordaVio.Folder.TYPE)OutlookFolder.type;
 									Folder.m_idOwnerUser = nUser.ToString();
 									Folder.m_strName = OutlookFolder.name;
 									Folder.m_idParent = OutlookFolder.parentId;
@@ -1807,7 +1807,7 @@ namespace ODSTransactionTranslator
 								if(Result.IsOK())
 								{
 									Storage.ACCESS_LEVEL eAccessLevel = (Storage.ACCESS_LEVEL)Result.m_objResult;
-									if((int)eAccessLevel >= (int)Storage.ACCESS_LEVEL.READ)
+									if(eAccessLevel >= Storage.ACCESS_LEVEL.READ)
 									{
 										string strOwnerUser = null;
 										Result = ODSWS.Global.m_Storage.GetUserByID(Folder.m_idOwnerUser);
@@ -1938,7 +1938,7 @@ namespace ODSTransactionTranslator
 								if(Result.IsOK())
 								{
 									Storage.ACCESS_LEVEL eAccess = (Storage.ACCESS_LEVEL)Result.m_objResult;
-									if((int)eAccess >= (int)Storage.ACCESS_LEVEL.DELETE)
+									if(eAccess >= Storage.ACCESS_LEVEL.DELETE)
 									{
 										//delete items from storage
 										foreach(ItemId item in deletedItems)
