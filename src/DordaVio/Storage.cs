@@ -893,10 +893,7 @@ namespace DordaVio
 				}
 				else
 				{
-					IntPtr ptrUserDuplicated = new IntPtr(0);
-					IntPtr ptrToken = new IntPtr(0);
-					ptrUserDuplicated = IntPtr.Zero;
-					ptrToken = IntPtr.Zero ;
+					IntPtr ptrToken = IntPtr.Zero;
 				
 					if(!(LogonUser(vStoredUser.m_strADUserName,vStoredUser.m_strADUserDomain, vUser.m_strPassword,
 						LOGON32_LOGON_NETWORK, LOGON32_PROVIDER_DEFAULT, ref ptrToken) == true))
@@ -2278,11 +2275,7 @@ namespace DordaVio
 
 				while(vReader.Read())
 				{
-					string strFolderID = vReader.GetString(0);
-					string strID2 = vReader.GetString(1);
-					int iRemoteID = vReader.GetInt32(2);
-
-					aIDs.Add(strID2);
+					aIDs.Add(vReader.GetString(1));
 				}
 				vReader.Close();
 			}
