@@ -147,7 +147,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
 				if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					Result = ODSWS.Global.m_Storage.GetUser(vSyncInfo.m_strUserLogin);
@@ -327,7 +327,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -393,7 +393,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -449,7 +449,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -487,7 +487,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -532,7 +532,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -577,7 +577,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -615,7 +615,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -658,7 +658,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -721,7 +721,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -783,7 +783,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -824,7 +824,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -874,7 +874,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -921,7 +921,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -958,7 +958,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -996,7 +996,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -1066,7 +1066,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -1100,7 +1100,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -1160,7 +1160,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -1198,7 +1198,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -1229,7 +1229,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -1282,7 +1282,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -1332,7 +1332,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -1372,7 +1372,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -1433,7 +1433,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-                m_rwLock.AcquireWriterLock(-1);
+                m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					User User = new User();
@@ -1464,7 +1464,7 @@ namespace ODSTransactionTranslator
 				Result = CheckRegistration();
                 if(!Result.IsOK() && !Result.IsTrial())
 					return Result;
-                m_rwLock.AcquireWriterLock(-1);
+                m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
                     Result = ODSWS.Global.m_Storage.GetAttachQuota();
@@ -1485,7 +1485,7 @@ namespace ODSTransactionTranslator
             ODSCommon.Result Result = new ODSCommon.Result();
             try
 			{
-                m_rwLock.AcquireWriterLock(-1);
+                m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
                     Result = ODSWS.Global.m_Storage.GetStorageID();
@@ -1544,7 +1544,7 @@ namespace ODSTransactionTranslator
 			ODSCommon.Result Result = new ODSCommon.Result();
 			try
 			{
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					Result = CheckAuth(auth);
@@ -1606,7 +1606,7 @@ namespace ODSTransactionTranslator
 			ODSCommon.Result Result = new ODSCommon.Result();
 			try
 			{
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					Result = CheckAuth(auth);
@@ -1652,7 +1652,7 @@ namespace ODSTransactionTranslator
 			ODSCommon.Result Result = new ODSCommon.Result();
 			try
 			{
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					Result = CheckAuth(auth);
@@ -1747,7 +1747,7 @@ namespace ODSTransactionTranslator
 			ODSCommon.Result Result = new ODSCommon.Result();
 			try
 			{
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					int nUser = 0;
@@ -1910,7 +1910,7 @@ namespace ODSTransactionTranslator
 			ODSCommon.Result Result = new ODSCommon.Result();
 			try
 			{
-				m_rwLock.AcquireWriterLock(-1);
+				m_rwLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					int nUser;
