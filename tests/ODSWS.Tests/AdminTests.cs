@@ -154,10 +154,10 @@ namespace ODSWS.Tests
 			Assert.Equal(2, listFolders.Count);
 			FolderInfo vChild = FindFolder(listFolders, strChild);
 			Assert.Equal(strParent, vChild.m_idParent);
-			Assert.Equal(1, vChild.m_iType);
+			Assert.Equal((int)Folder.TYPE.CALENDAR, vChild.m_iType);
 			Assert.True(vChild.m_bInheritParentAccess);
 			// An admin's update keeps the folder's owner
-			OK(Service().UpdateFolder(ADMIN, PASS, strChild, "Child", 1, strParent, true));
+			OK(Service().UpdateFolder(ADMIN, PASS, strChild, "Child", (int)Folder.TYPE.CALENDAR, strParent, true));
 			Assert.Equal("Child", FindFolder(Folders(strOwner), strChild).m_strFolderName);
 
 			OK(Service().DeleteFolder(ADMIN, PASS, strParent));
@@ -166,10 +166,10 @@ namespace ODSWS.Tests
 
 			string strUnowned = Unique("unowned");
 			OK(AddFolder(strUnowned, ""));
-			OK(Service().UpdateFolder(ADMIN, PASS, strUnowned, "New name", 2, "", false));
+			OK(Service().UpdateFolder(ADMIN, PASS, strUnowned, "New name", (int)Folder.TYPE.NOTES, "", false));
 			FolderInfo vUnowned = FindFolder(Folders(""), strUnowned);
 			Assert.Equal("New name", vUnowned.m_strFolderName);
-			Assert.Equal(2, vUnowned.m_iType);
+			Assert.Equal((int)Folder.TYPE.NOTES, vUnowned.m_iType);
 		}
 
 		[Fact]
@@ -207,7 +207,7 @@ namespace ODSWS.Tests
 			OK(SetAccess(Storage.ACCESS_OBJECT.GROUP, strGroup, Storage.ACCESS_OBJECT.USER, strUser, Storage.ACCESS_LEVEL.EDIT));
 			Assert.Equal("ACL already exists.", SetAccess(Storage.ACCESS_OBJECT.GROUP, strGroup, Storage.ACCESS_OBJECT.USER, strUser, Storage.ACCESS_LEVEL.EDIT).m_strErrorString);
 			Assert.Equal(1, CountRules(strGroup, strUser, Storage.ACCESS_LEVEL.EDIT));
-			OK(Service().RemoveAccessLevel(ADMIN, PASS, (int)Storage.ACCESS_OBJECT.GROUP, strGroup, (int)Storage.ACCESS_OBJECT.USER, strUser, 0));
+			OK(Service().RemoveAccessLevel(ADMIN, PASS, (int)Storage.ACCESS_OBJECT.GROUP, strGroup, (int)Storage.ACCESS_OBJECT.USER, strUser, (int)Storage.ACCESS_LEVEL.NONE));
 			Assert.Equal(0, CountRules(strGroup, strUser, Storage.ACCESS_LEVEL.EDIT));
 		}
 

@@ -52,7 +52,7 @@ namespace ODSWS.Tests
 
 		public static Result AddFolder(string strID, string strOwner, string strParent = "", bool bInherit = false)
 		{
-			return Service().AddFolder(ADMIN, PASS, strID, strID, 1, strParent, strOwner, bInherit);
+			return Service().AddFolder(ADMIN, PASS, strID, strID, (int)DordaVio.Folder.TYPE.CALENDAR, strParent, strOwner, bInherit);
 		}
 
 		public static Result SetAccess(DordaVio.Storage.ACCESS_OBJECT eSrc, string strSrc, DordaVio.Storage.ACCESS_OBJECT eDest, string strDest, DordaVio.Storage.ACCESS_LEVEL eLevel)

@@ -30,7 +30,7 @@ namespace ODSWS.Tests
 			vFolder.id = strID;
 			vFolder.parentId = strParent;
 			vFolder.name = strName;
-			vFolder.type = 1;
+			vFolder.type = (long)DordaVio.Folder.TYPE.CALENDAR;
 			return vFolder;
 		}
 
@@ -40,7 +40,7 @@ namespace ODSWS.Tests
 			vFolder.m_idFolder = strID;
 			vFolder.m_idParent = "";
 			vFolder.m_strFolderName = strName;
-			vFolder.m_iType = 1;
+			vFolder.m_iType = (int)DordaVio.Folder.TYPE.CALENDAR;
 			return vFolder;
 		}
 
